@@ -16,7 +16,6 @@ using Microsoft.SqlServer.XEvent.Linq;
 using TracerX;
 
 using Infragistics.Win.UltraWinGrid;
-using XEventsProfiler.templates;
 
 namespace XEventsProfiler
 {

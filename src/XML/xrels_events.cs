@@ -475,6 +475,13 @@ namespace XEventsProfiler.XML {
                 this.event_sessionField = value;
             }
         }
+
+        public System.IO.Stream ToXmlStream() {
+            System.IO.MemoryStream stream = new System.IO.MemoryStream();
+            new XmlSerializer(typeof(event_sessions)).Serialize(stream, this);
+            stream.Position = 0;
+            return stream;
+        }
     }
 
     [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.17929")]
@@ -1012,6 +1019,440 @@ namespace XEventsProfiler.XML {
             set {
                 this.showField = value;
             }
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.17929")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://schemas.microsoft.com/sqlserver/2008/07/extendedeventsconfig")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public class pred_leaf {
+        
+        private pred_leafComparator comparatorField;
+        
+        private object itemField;
+        
+        private string valueField;
+        
+        public pred_leafComparator comparator {
+            get {
+                return this.comparatorField;
+            }
+            set {
+                this.comparatorField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlElementAttribute("event", typeof(pred_leafEvent))]
+        [System.Xml.Serialization.XmlElementAttribute("global", typeof(pred_leafGlobal))]
+        public object Item {
+            get {
+                return this.itemField;
+            }
+            set {
+                this.itemField = value;
+            }
+        }
+        
+        public string value {
+            get {
+                return this.valueField;
+            }
+            set {
+                this.valueField = value;
+            }
+        }
+
+        public override string ToString() {
+            return string.Format("{0}({1}, {2})", this.comparator, this.Item, this.value);
+        }
+
+        public bool eval(System.DateTimeOffset val) {
+            System.DateTimeOffset limit = System.DateTimeOffset.Parse(this.value);
+            switch (this.comparator.name) {
+                case ">datetime":
+                    return val > limit;
+                case "<datetime":
+                    return val < limit;
+                default:
+                    return true;
+            }
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.17929")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://schemas.microsoft.com/sqlserver/2008/07/extendedeventsconfig")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public class pred_leafComparator {
+        
+        private string packageField;
+        
+        private string nameField;
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string package {
+            get {
+                return this.packageField;
+            }
+            set {
+                this.packageField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string name {
+            get {
+                return this.nameField;
+            }
+            set {
+                this.nameField = value;
+            }
+        }
+
+        public override string ToString() {
+            return string.Format("[{0}].[{1}]", this.package, this.name);
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.17929")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://schemas.microsoft.com/sqlserver/2008/07/extendedeventsconfig")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public class pred_leafEvent {
+        
+        private string packageField;
+        
+        private string nameField;
+        
+        private string fieldField;
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string package {
+            get {
+                return this.packageField;
+            }
+            set {
+                this.packageField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string name {
+            get {
+                return this.nameField;
+            }
+            set {
+                this.nameField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string field {
+            get {
+                return this.fieldField;
+            }
+            set {
+                this.fieldField = value;
+            }
+        }
+
+        public override string ToString() {
+            return string.Format("[{0}]", this.field);
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.17929")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(IncludeInSchema=false, Namespace="http://schemas.microsoft.com/sqlserver/2008/07/extendedeventsconfig")]
+    public enum ItemChoiceType {
+        
+        /// <remarks/>
+        and,
+        
+        /// <remarks/>
+        leaf,
+        
+        /// <remarks/>
+        not,
+        
+        /// <remarks/>
+        or,
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.17929")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(IncludeInSchema=false, Namespace="http://schemas.microsoft.com/sqlserver/2008/07/extendedeventsconfig")]
+    public enum Item1ChoiceType {
+        
+        /// <remarks/>
+        and,
+        
+        /// <remarks/>
+        leaf,
+        
+        /// <remarks/>
+        not,
+        
+        /// <remarks/>
+        or,
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.17929")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(IncludeInSchema=false, Namespace="http://schemas.microsoft.com/sqlserver/2008/07/extendedeventsconfig")]
+    public enum ItemChoiceType1 {
+        
+        /// <remarks/>
+        and,
+        
+        /// <remarks/>
+        leaf,
+        
+        /// <remarks/>
+        not,
+        
+        /// <remarks/>
+        or,
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.17929")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://schemas.microsoft.com/sqlserver/2008/07/extendedeventsconfig")]
+    public enum melretro_column_type {
+        
+        /// <remarks/>
+        @string,
+        
+        /// <remarks/>
+        @uint,
+        
+        /// <remarks/>
+        @long,
+        
+        /// <remarks/>
+        datetime,
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.17929")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://schemas.microsoft.com/sqlserver/2008/07/extendedeventsconfig")]
+    public enum melretro_infer_type {
+        
+        /// <remarks/>
+        PropertyTimeStamp,
+        
+        /// <remarks/>
+        PropertyTimeStampMinusDuration,
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.17929")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://schemas.microsoft.com/sqlserver/2008/07/extendedeventsconfig")]
+    public enum retentionModes {
+        
+        /// <remarks/>
+        allowSingleEventLoss,
+        
+        /// <remarks/>
+        allowMultipleEventLoss,
+        
+        /// <remarks/>
+        noEventLoss,
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.17929")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://schemas.microsoft.com/sqlserver/2008/07/extendedeventsconfig")]
+    public enum partitionModes {
+        
+        /// <remarks/>
+        none,
+        
+        /// <remarks/>
+        perNode,
+        
+        /// <remarks/>
+        perCpu,
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.17929")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(Namespace="http://schemas.microsoft.com/sqlserver/2008/07/extendedeventsconfig")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public class parameter {
+        
+        private string nameField;
+        
+        private string valueField;
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string name {
+            get {
+                return this.nameField;
+            }
+            set {
+                this.nameField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string value {
+            get {
+                return this.valueField;
+            }
+            set {
+                this.valueField = value;
+            }
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.17929")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://schemas.microsoft.com/sqlserver/2008/07/extendedeventsconfig")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public class event_sessionsEvent_sessionTarget {
+        
+        private parameter[] parameterField;
+        
+        private string packageField;
+        
+        private string nameField;
+        
+        [System.Xml.Serialization.XmlElementAttribute("parameter")]
+        public parameter[] parameter {
+            get {
+                return this.parameterField;
+            }
+            set {
+                this.parameterField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string package {
+            get {
+                return this.packageField;
+            }
+            set {
+                this.packageField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string name {
+            get {
+                return this.nameField;
+            }
+            set {
+                this.nameField = value;
+            }
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.17929")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://schemas.microsoft.com/sqlserver/2008/07/extendedeventsconfig")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public class event_sessionsEvent_sessionEventField {
+        
+        private string nameField;
+        
+        private string displayField;
+        
+        private bool showField = true;
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string name {
+            get {
+                return this.nameField;
+            }
+            set {
+                this.nameField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string display {
+            get {
+                return this.displayField;
+            }
+            set {
+                this.displayField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        [System.ComponentModel.DefaultValueAttribute(true)]
+        public bool show {
+            get {
+                return this.showField;
+            }
+            set {
+                this.showField = value;
+            }
+        }
+    }
+
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.0.30319.17929")]
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlTypeAttribute(AnonymousType=true, Namespace="http://schemas.microsoft.com/sqlserver/2008/07/extendedeventsconfig")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public class event_sessionsEvent_sessionEventInfer {
+        
+        private melretro_infer_type nameField;
+        
+        private string displayField;
+        
+        private bool showField = true;
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public melretro_infer_type name {
+            get {
+                return this.nameField;
+            }
+            set {
+                this.nameField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public string display {
+            get {
+                return this.displayField;
+            }
+            set {
+                this.displayField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        [System.ComponentModel.DefaultValueAttribute(true)]
+        public bool show {
+            get {
+                return this.showField;
+            }
+            set {
+                this.showField = value;
+            }
+        }
+    }
+
+    public class UIPredicate {
+
+        public string Operator;
+
+        public string Value;
+
+        public override string ToString() {
+            return string.Format("{0} {1}", this.Operator, this.Value);
         }
     }
 }

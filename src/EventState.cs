@@ -1,0 +1,12 @@
+namespace XEventsProfiler
+{
+    enum EventState
+    {
+        Started,
+        Pausing,
+        Paused,
+        Cancelling,
+        Stopped,
+        Error
+    }
+}
