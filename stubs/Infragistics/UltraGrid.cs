@@ -200,7 +200,7 @@ namespace Infragistics.Win.UltraWinGrid
     /// </summary>
     public class UltraGridOverride
     {
-        public UltraGridOverride()
+        internal UltraGridOverride()
         {
             RowAppearance = new Appearance();
             RowAlternateAppearance = new Appearance();

@@ -26,10 +26,11 @@ namespace XEventsProfiler.Tests
         static Ui()
         {
             var ready = new ManualResetEventSlim();
+            Form host = null;
             var thread = new Thread(() =>
             {
-                _host = new Form();
-                _host.CreateControl();
+                host = new Form();
+                host.Handle.ToString();
                 ready.Set();
                 Application.Run();
             });
@@ -37,6 +38,7 @@ namespace XEventsProfiler.Tests
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             ready.Wait();
+            _host = host;
         }
 
         public static T Run<T>(Func<T> func)
@@ -96,7 +98,7 @@ namespace XEventsProfiler.Tests
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            string exe = Path.Combine(Path.GetDirectoryName(typeof(Server).Assembly.Location), "SqlServer.exe");
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.exe");
             var info = new ProcessStartInfo("mono", string.Format("\"{0}\" --port {1} --login {2} --password {3} --version {4} --permissions \"{5}\"",
                 exe, Port, Login, Password, version, permissions))
             {
@@ -116,7 +118,7 @@ namespace XEventsProfiler.Tests
                 }
                 catch (SocketException)
                 {
-                    Assert.True(DateTime.UtcNow < deadline, "The server stand-in did not start");
+                    Assert.True(DateTime.UtcNow < deadline && !_process.HasExited, "The server stand-in did not start");
                     Thread.Sleep(100);
                 }
             }

@@ -42,6 +42,13 @@ namespace XEventsProfiler.Tests
             _grid = Ui.Get<UltraGrid>(_form, "gridEvents");
             Ui.WaitFor(() => Ui.Table(_grid).Rows.Count > 0, "the Session Start row");
             Assert.Equal("Session Start", Ui.Names(_grid)[0]);
+            WaitForStream(1);
+        }
+
+        /// <summary>Events reach the grid once the updater has opened the session's stream.</summary>
+        internal void WaitForStream(int count)
+        {
+            Ui.WaitFor(() => { lock (_server.Statements) { return _server.Statements.Count(s => s != null && s.Contains("fn_xe_live_stream")) >= count; } }, "the event stream");
         }
 
         internal SQL2012XEventUpdater Updater { get { return Ui.Get<SQL2012XEventUpdater>(_form, "_updater"); } }
@@ -61,8 +68,47 @@ namespace XEventsProfiler.Tests
         {
             DataRow row = null;
             Ui.WaitFor(() => (row = Ui.Table(_grid).Rows.Cast<DataRow>().FirstOrDefault(r =>
-                r["Name"].ToString() == "sql_batch_completed" && r["TextData"].ToString() == sql)) != null, sql);
+                r["Name"].ToString() == "sql_batch_completed" && r["TextData_full"].ToString() == sql)) != null, sql);
             return row;
+        }
+
+        /// <summary>Hands the updater events in the reader's XML, as its stream would.</summary>
+        internal void Feed(params string[] events)
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllLines(file, events);
+            MethodInfo add = typeof(SQL2014XEventUpdater).GetMethod("AddEventInfo", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+            foreach (PublishedEvent evt in new QueryableXEventData(null, file, EventStreamSourceOptions.EventFile, EventStreamCacheOptions.CacheToDisk))
+            {
+                add.Invoke(Updater, new object[] { evt });
+            }
+            File.Delete(file);
+        }
+
+        /// <summary>A sql_batch_completed event with the fields and actions of the Standard template.</summary>
+        internal static string BatchEvent(string text, string timestamp, ulong duration)
+        {
+            const string data = "<data name=\"{0}\"><type name=\"{1}\" package=\"package0\"/><value>{2}</value></data>";
+            const string action = "<action name=\"{0}\" package=\"sqlserver\"><type name=\"{1}\" package=\"package0\"/><value>{2}</value></action>";
+            return "<event name=\"sql_batch_completed\" package=\"sqlserver\" timestamp=\"" + timestamp + "\">"
+                + string.Format(data, "batch_text", "unicode_string", text.Replace("\r", "&#13;").Replace("\n", "&#10;"))
+                + string.Format(data, "duration", "uint64", duration) + string.Format(data, "cpu_time", "uint64", 0)
+                + string.Format(data, "logical_reads", "uint64", 0) + string.Format(data, "writes", "uint64", 0)
+                + string.Format(action, "client_app_name", "unicode_string", "fed") + string.Format(action, "server_principal_name", "unicode_string", "sa")
+                + string.Format(action, "session_id", "uint16", 60) + "</event>";
+        }
+
+        /// <summary>Sets a column filter through the filter dialog, as a click on its header does.</summary>
+        internal static void AddFilter(ColumnFilter columnFilter, string column, string op, string value)
+        {
+            using (var predicate = new ColumnPredicate(columnFilter.EventSessions.event_session[0], column))
+            {
+                predicate.Show();
+                Ui.Get<ComboBox>(predicate, "comboBoxOperator").SelectedItem = op;
+                Ui.Get<TextBox>(predicate, "textBoxValue").Text = value;
+                Ui.Call(predicate, "buttonAdd_Click", null, EventArgs.Empty);
+                Ui.Call(predicate, "buttonOK_Click", null, EventArgs.Empty);
+            }
         }
 
         internal void Command(string button)
@@ -104,6 +150,49 @@ namespace XEventsProfiler.Tests
         }
 
         [Fact]
+        public void EventCellsFollowTheDisplayRules()
+        {
+            Open();
+            string text = new string('x', 148) + "\r\nyz";
+            Feed(BatchEvent(text, "2026-12-14T08:00:05.000Z", 2500000));
+            DataRow row = WaitForBatch(text);
+            Assert.Equal(new string('x', 148) + "  ", row["TextData"]);
+            Assert.Equal(2500L, row["Duration"]);
+            Assert.Equal(DateTimeOffset.Parse("2026-12-14T08:00:02.500Z").ToLocalTime().ToString(SQL2012XEventUpdater.DateFormat), row["StartTime"]);
+            Assert.Equal(DateTimeOffset.Parse("2026-12-14T08:00:05.000Z").ToLocalTime().ToString(SQL2012XEventUpdater.DateFormat), row["EndTime"]);
+        }
+
+        [Fact]
+        public void TextFilterGoesToTheServer()
+        {
+            Open(columnFilter =>
+            {
+                AddFilter(columnFilter, "TextData", "like", "%orders%");
+                using (var again = new ColumnPredicate(columnFilter.EventSessions.event_session[0], "TextData"))
+                {
+                    Assert.Equal("like %orders%", Ui.Get<ListBox>(again, "listBoxPredicates").Items[0].ToString());
+                }
+            });
+            lock (_server.Statements)
+            {
+                Assert.Contains(_server.Statements, s => s != null && s.Contains("CREATE EVENT SESSION") && s.Contains("[sqlserver].[like_i_sql_unicode_string]([batch_text],N'%orders%')"));
+            }
+            Batch("select * from customers");
+            Batch("select * from orders");
+            WaitForBatch("select * from orders");
+            Assert.DoesNotContain(Ui.Run(() => Ui.Table(_grid).Rows.Cast<DataRow>().Select(r => r["TextData"].ToString()).ToList()), t => t.Contains("customers"));
+        }
+
+        [Fact]
+        public void DateFilterKeepsOutEarlierEvents()
+        {
+            Open(columnFilter => AddFilter(columnFilter, "StartTime", ">", "2026-12-14T08:00:00Z"));
+            Feed(BatchEvent("before", "2026-12-14T07:59:00.000Z", 0), BatchEvent("after", "2026-12-14T08:01:00.000Z", 0));
+            WaitForBatch("after");
+            Assert.DoesNotContain(Ui.Run(() => Ui.Table(_grid).Rows.Cast<DataRow>().Select(r => r["TextData"].ToString()).ToList()), t => t == "before");
+        }
+
+        [Fact]
         public void NewSessionShowsTheBatchOfAnotherClient()
         {
             Open();
@@ -124,7 +213,7 @@ namespace XEventsProfiler.Tests
             Assert.True(Ui.Run(() => Updater.IsResumePossible()));
 
             Command("buttonResume");
-            Ui.WaitFor(() => Updater.IsPausePossible(), "the session to start again");
+            WaitForStream(2);
             Batch("select 2");
             WaitForBatch("select 2");
         }
