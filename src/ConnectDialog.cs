@@ -82,8 +82,8 @@ namespace XEventsProfiler
             // 
             // labelServer
             // 
+            this.labelServer.AutoSize = true;
             this.labelServer.Location = new System.Drawing.Point(12, 15);
-            this.labelServer.Size = new System.Drawing.Size(100, 13);
             this.labelServer.Text = "Server instance:";
             // 
             // textBoxServer
@@ -95,8 +95,8 @@ namespace XEventsProfiler
             // 
             // labelAuthentication
             // 
+            this.labelAuthentication.AutoSize = true;
             this.labelAuthentication.Location = new System.Drawing.Point(12, 41);
-            this.labelAuthentication.Size = new System.Drawing.Size(100, 13);
             this.labelAuthentication.Text = "Authentication:";
             // 
             // comboBoxAuthentication
@@ -113,8 +113,8 @@ namespace XEventsProfiler
             // 
             // labelLogin
             // 
+            this.labelLogin.AutoSize = true;
             this.labelLogin.Location = new System.Drawing.Point(12, 68);
-            this.labelLogin.Size = new System.Drawing.Size(100, 13);
             this.labelLogin.Text = "Login:";
             // 
             // textBoxLogin
@@ -126,8 +126,8 @@ namespace XEventsProfiler
             // 
             // labelPassword
             // 
+            this.labelPassword.AutoSize = true;
             this.labelPassword.Location = new System.Drawing.Point(12, 94);
-            this.labelPassword.Size = new System.Drawing.Size(100, 13);
             this.labelPassword.Text = "Password:";
             // 
             // textBoxPassword
