@@ -75,6 +75,7 @@ namespace XEventsProfiler
             this.buttonPause.Enabled = _updater != null && _updater.IsPausePossible();
             this.buttonResume.Enabled = _updater != null && _updater.IsResumePossible() && !_worker.IsBusy;
             this.buttonStop.Enabled = _updater != null && _updater.IsStopPossible();
+            this.buttonClear.Enabled = _updater != null;
         }
 
         private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
