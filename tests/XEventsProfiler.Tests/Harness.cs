@@ -77,9 +77,9 @@ namespace XEventsProfiler.Tests
             return ((DataSet)grid.DataSource).Tables[0];
         }
 
-        public static List<string> Names(UltraGrid grid)
+        public static List<string> Column(UltraGrid grid, string column)
         {
-            return Run(() => Table(grid).Rows.Cast<DataRow>().Select(r => r["Name"].ToString()).ToList());
+            return Run(() => Table(grid).Rows.Cast<DataRow>().Select(r => r[column].ToString()).ToList());
         }
     }
 

@@ -41,7 +41,7 @@ namespace XEventsProfiler.Tests
             });
             _grid = Ui.Get<UltraGrid>(_form, "gridEvents");
             Ui.WaitFor(() => Ui.Table(_grid).Rows.Count > 0, "the Session Start row");
-            Assert.Equal("Session Start", Ui.Names(_grid)[0]);
+            Assert.Equal("Session Start", Ui.Column(_grid, "Name")[0]);
             WaitForStream(1);
         }
 
@@ -180,7 +180,7 @@ namespace XEventsProfiler.Tests
             Batch("select * from customers");
             Batch("select * from orders");
             WaitForBatch("select * from orders");
-            Assert.DoesNotContain(Ui.Run(() => Ui.Table(_grid).Rows.Cast<DataRow>().Select(r => r["TextData"].ToString()).ToList()), t => t.Contains("customers"));
+            Assert.DoesNotContain(Ui.Column(_grid, "TextData"), t => t.Contains("customers"));
         }
 
         [Fact]
@@ -189,7 +189,7 @@ namespace XEventsProfiler.Tests
             Open(columnFilter => AddFilter(columnFilter, "StartTime", ">", "2026-12-14T08:00:00Z"));
             Feed(BatchEvent("before", "2026-12-14T07:59:00.000Z", 0), BatchEvent("after", "2026-12-14T08:01:00.000Z", 0));
             WaitForBatch("after");
-            Assert.DoesNotContain(Ui.Run(() => Ui.Table(_grid).Rows.Cast<DataRow>().Select(r => r["TextData"].ToString()).ToList()), t => t == "before");
+            Assert.DoesNotContain(Ui.Column(_grid, "TextData"), t => t == "before");
         }
 
         [Fact]
@@ -209,7 +209,7 @@ namespace XEventsProfiler.Tests
             Open();
             Command("buttonPause");
             WaitForWorker();
-            Assert.Equal("Session Pause", Ui.Names(_grid).Last());
+            Assert.Equal("Session Pause", Ui.Column(_grid, "Name").Last());
             Assert.True(Ui.Run(() => Updater.IsResumePossible()));
 
             Command("buttonResume");
@@ -225,7 +225,7 @@ namespace XEventsProfiler.Tests
             string name = Updater.GetSessionInfo().Name;
             Command("buttonStop");
             WaitForWorker();
-            Assert.Equal("Session Stop", Ui.Names(_grid).Last());
+            Assert.Equal("Session Stop", Ui.Column(_grid, "Name").Last());
             using (var connection = new SqlConnection(_server.ConnectionString()))
             using (var command = new SqlCommand("select count(name) from sys.server_event_sessions where name = @name", connection))
             {
@@ -259,7 +259,7 @@ namespace XEventsProfiler.Tests
             Open();
             _server.Dispose();
             WaitForWorker();
-            Assert.Contains("Session Error", Ui.Names(_grid));
+            Assert.Contains("Session Error", Ui.Column(_grid, "Name"));
             Assert.True(Ui.Run(() => Updater.IsNewPossible()));
         }
 
