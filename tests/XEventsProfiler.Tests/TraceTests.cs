@@ -226,6 +226,7 @@ namespace XEventsProfiler.Tests
             Command("buttonStop");
             WaitForWorker();
             Assert.Equal("Session Stop", Ui.Column(_grid, "Name").Last());
+            Assert.False(Ui.Run(() => Ui.Get<Button>(_form, "buttonResume").Enabled));
             using (var connection = new SqlConnection(_server.ConnectionString()))
             using (var command = new SqlCommand("select count(name) from sys.server_event_sessions where name = @name", connection))
             {
