@@ -74,7 +74,7 @@ namespace XEventsProfiler
         {
             this.buttonNew.Enabled = _updater == null || _updater.IsNewPossible();
             this.buttonPause.Enabled = _updater != null && _updater.IsPausePossible();
-            this.buttonResume.Enabled = _updater != null && _updater.IsResumePossible() && !_updater.IsEventStopped() && !_worker.IsBusy;
+            this.buttonResume.Enabled = _updater != null && _updater.IsResumePossible() && !_worker.IsBusy;
             this.buttonStop.Enabled = _updater != null && _updater.IsStopPossible();
             this.buttonClear.Enabled = _updater != null;
         }

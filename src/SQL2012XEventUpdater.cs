@@ -334,6 +334,7 @@ namespace XEventsProfiler
                 // Failures caused by pause or stop are expected and ignored; any other failure
                 // marks the row, stops the session and rethrows.
                 if (_eventState != EventState.Cancelling
+                    && _eventState != EventState.Stopped
                     && _eventState != EventState.Pausing
                     && _eventState != EventState.Paused)
                 {
@@ -546,8 +547,8 @@ namespace XEventsProfiler
             }
             catch (Exception e)
             {
-                // Unlike the file reader, Stopped also counts as expected here, because the stream
-                // ends once the session is dropped.
+                // As in the file reader, Stopped also counts as expected, because the stream ends
+                // once the session is dropped.
                 if (_eventState != EventState.Cancelling
                     && _eventState != EventState.Stopped
                     && _eventState != EventState.Pausing
@@ -589,12 +590,13 @@ namespace XEventsProfiler
 
         protected virtual void ReadXEventsFromStream()
         {
-            QueryableXEventData enumerable = new QueryableXEventData(_si.ConnectionString, _si.Name,
-                EventStreamSourceOptions.EventStream, EventStreamCacheOptions.DoNotCache);
-
-            foreach (PublishedEvent evt in enumerable)
+            using (QueryableXEventData enumerable = new QueryableXEventData(_si.ConnectionString, _si.Name,
+                EventStreamSourceOptions.EventStream, EventStreamCacheOptions.DoNotCache))
             {
-                AddEventInfo(evt);
+                foreach (PublishedEvent evt in enumerable)
+                {
+                    AddEventInfo(evt);
+                }
             }
         }
 
@@ -929,14 +931,14 @@ namespace XEventsProfiler
 
         public bool IsResumePossible()
         {
-            // A stopped session also counts as resumable.
-            return _eventState == EventState.Paused ||
-                   _eventState == EventState.Stopped;
+            // A stopped session is dropped and its connection closed, so only a paused one resumes.
+            return _eventState == EventState.Paused;
         }
 
         public bool IsNewPossible()
         {
             return IsResumePossible() ||
+                _eventState == EventState.Stopped ||
                 _eventState == EventState.Error;
 
         }

@@ -21,14 +21,15 @@ namespace XEventsProfiler
         {
             // DoNotCache keeps events out of a local cache; the loop blocks on the stream and ends
             // only when the stream itself ends.
-            var xeStream = new QueryableXEventData(_si.ConnectionString,
+            using (var xeStream = new QueryableXEventData(_si.ConnectionString,
                             _si.Name,
                             EventStreamSourceOptions.EventStream,
-                            EventStreamCacheOptions.DoNotCache);
-
-            foreach (var xEvent in xeStream)
+                            EventStreamCacheOptions.DoNotCache))
             {
-                AddEventInfo(xEvent);
+                foreach (var xEvent in xeStream)
+                {
+                    AddEventInfo(xEvent);
+                }
             }
         }
 

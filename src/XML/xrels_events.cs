@@ -187,6 +187,10 @@ namespace XEventsProfiler.XML {
                         leftBool = (this.Item as boolean_expr).eval(val);
                         break;
                     }
+                case ItemChoiceType.not: {
+                        leftBool = !(this.Item as unary_expr).eval(val);
+                        break;
+                    }
                 case ItemChoiceType.leaf: {
                         leftBool = (this.Item as pred_leaf).eval(val);
                         break;
@@ -207,6 +211,10 @@ namespace XEventsProfiler.XML {
                         boolean_expr be1 = this.Item1 as boolean_expr;
                         be1.parentOperation = this.Item1ElementName == Item1ChoiceType.and ? "and" : "or";
                         rightBool = (this.Item1 as boolean_expr).eval(val);
+                        break;
+                    }
+                case Item1ChoiceType.not: {
+                        rightBool = !(this.Item1 as unary_expr).eval(val);
                         break;
                     }
                 case Item1ChoiceType.leaf: {
@@ -300,9 +308,12 @@ namespace XEventsProfiler.XML {
         public bool eval(System.DateTimeOffset val) {
             switch (this.ItemElementName) {
                 case ItemChoiceType1.and:
+                case ItemChoiceType1.or:
                     boolean_expr be1 = this.Item as boolean_expr;
                     be1.parentOperation = this.ItemElementName == ItemChoiceType1.and ? "and" : "or";
                     return be1.eval(val);
+                case ItemChoiceType1.not:
+                    return !(this.Item as unary_expr).eval(val);
                 case ItemChoiceType1.leaf:
                     return (this.Item as pred_leaf).eval(val);
                 default:
@@ -876,6 +887,12 @@ namespace XEventsProfiler.XML {
                         } else if (fld != null) {
                             leaf.Item = new pred_leafEvent() { name = this.name, field = fld.name, package = "sqlserver" };
                         } else {
+                            continue;
+                        }
+
+                        // The first filter of an event without a predicate becomes its whole predicate.
+                        if (this.predicate == null) {
+                            this.predicate = nullPred != null ? new unary_expr() { ItemElementName = ItemChoiceType1.not, Item = nullPred } : new unary_expr() { ItemElementName = ItemChoiceType1.leaf, Item = leaf };
                             continue;
                         }
 

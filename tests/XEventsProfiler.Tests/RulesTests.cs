@@ -15,6 +15,14 @@ namespace XEventsProfiler.Tests
             return new pred_leaf { comparator = new pred_leafComparator { package = "p0", name = comparator }, Item = new pred_leafGlobal(), value = date.ToString("o") };
         }
 
+        static event_sessionsEvent_session Template(string name)
+        {
+            using (var stream = typeof(ColumnFilter).Assembly.GetManifestResourceStream("XEventsProfiler.templates." + name + ".xml"))
+            {
+                return ((event_sessions)new XmlSerializer(typeof(event_sessions)).Deserialize(stream)).event_session[0];
+            }
+        }
+
         [Fact]
         public void DateLeafComparesBothSides()
         {
@@ -66,6 +74,47 @@ namespace XEventsProfiler.Tests
         }
 
         [Fact]
+        public void OrAndNotAtTheTopAreEvaluated()
+        {
+            // before 11:00 or not before 13:00
+            var or = new unary_expr
+            {
+                ItemElementName = ItemChoiceType1.or,
+                Item = new boolean_expr
+                {
+                    ItemElementName = ItemChoiceType.leaf,
+                    Item = Leaf("<datetime", Noon.AddHours(-1)),
+                    Item1ElementName = Item1ChoiceType.not,
+                    Item1 = new unary_expr { ItemElementName = ItemChoiceType1.leaf, Item = Leaf("<datetime", Noon.AddHours(1)) }
+                }
+            };
+            Assert.False(or.eval(Noon));
+            Assert.True(or.eval(Noon.AddHours(-2)));
+            Assert.True(or.eval(Noon.AddHours(2)));
+
+            var not = new unary_expr { ItemElementName = ItemChoiceType1.not, Item = new unary_expr { ItemElementName = ItemChoiceType1.leaf, Item = Leaf(">datetime", Noon) } };
+            Assert.False(not.eval(Noon.AddHours(1)));
+            Assert.True(not.eval(Noon.AddHours(-1)));
+        }
+
+        [Fact]
+        public void FilterOfAnEventWithoutPredicateBecomesItsPredicate()
+        {
+            event_sessionsEvent_session session = Template("TSQL_duration_session");
+            session.@event[0].predicate = null;
+            session.Columns["TextData"].UIPredicates.Add(new UIPredicate { Operator = "not like", Value = "%orders%" });
+
+            session.IncorporateUIPredicates();
+
+            unary_expr predicate = session.@event[0].predicate;
+            Assert.Equal(ItemChoiceType1.not, predicate.ItemElementName);
+            var leaf = (pred_leaf)((unary_expr)predicate.Item).Item;
+            Assert.Equal("like_i_sql_unicode_string", leaf.comparator.name);
+            Assert.Equal("statement", ((pred_leafEvent)leaf.Item).field);
+            Assert.Equal(ItemChoiceType1.and, session.@event[1].predicate.ItemElementName);
+        }
+
+        [Fact]
         public void ConnectionStringForBothAuthentications()
         {
             var windows = new SqlConnectionStringBuilder(DataAccess.GetConnectionString(SessionInfo.WINDOWS_AUTHENTICATION, "u", "p", "host", "db", 5));
@@ -84,11 +133,7 @@ namespace XEventsProfiler.Tests
         [Fact]
         public void ExcludeEmptyDropsEventsThatHideTheColumn()
         {
-            event_sessionsEvent_session session;
-            using (var stream = typeof(ColumnFilter).Assembly.GetManifestResourceStream("XEventsProfiler.templates.TSQL_duration_session.xml"))
-            {
-                session = ((event_sessions)new XmlSerializer(typeof(event_sessions)).Deserialize(stream)).event_session[0];
-            }
+            event_sessionsEvent_session session = Template("TSQL_duration_session");
             Assert.True(session.Columns["Duration"].excludeEmpty);
             session.@event.ForEach(evt => evt.ShowCount = 1);
             var hidden = session.@event[0];

@@ -40,7 +40,7 @@ namespace XEventsProfiler.Tests
                 _form.NewSession(columnFilter);
             });
             _grid = Ui.Get<UltraGrid>(_form, "gridEvents");
-            Ui.WaitFor(() => Ui.Table(_grid).Rows.Count > 0, "the Session Start row");
+            Ui.WaitFor(() => _grid.DataSource != null && Ui.Table(_grid).Rows.Count > 0, "the Session Start row");
             Assert.Equal("Session Start", Ui.Column(_grid, "Name")[0]);
             WaitForStream(1);
         }
