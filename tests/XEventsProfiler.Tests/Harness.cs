@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Infragistics.Win.UltraWinGrid;
@@ -23,8 +24,19 @@ namespace XEventsProfiler.Tests
     {
         static Form _host;
 
+        [DllImport("libX11")]
+        static extern IntPtr XOpenDisplay(IntPtr name);
+
         static Ui()
         {
+            // Now and then the X server of xvfb-run refused WinForms' first connection, which then
+            // failed for the whole run; a connection opened here first, and kept open, avoids it.
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (XOpenDisplay(IntPtr.Zero) == IntPtr.Zero)
+            {
+                Assert.True(DateTime.UtcNow < deadline, "No X display");
+                Thread.Sleep(100);
+            }
             var ready = new ManualResetEventSlim();
             Form host = null;
             var thread = new Thread(() =>
