@@ -50,8 +50,7 @@ namespace XEventsProfiler
             using (Stream s = assembly.GetManifestResourceStream(string.Format("XEventsProfiler.templates.{0}",resourcePath)))
             using (StreamReader sr = new StreamReader(s))
             {
-                string rsrcFile = sr.ReadToEnd();
-                return rsrcFile;
+                return sr.ReadToEnd();
             }
         }
 
@@ -76,11 +75,10 @@ namespace XEventsProfiler
 
             using (SqlCommand command = new SqlCommand(getLogFilePath, _connection))
             {
-                string logFileName = (string)command.ExecuteScalar();
+                string logDirectory = (string)command.ExecuteScalar();
                 // The server log directory joined with the session name gives the file target
                 // path, e.g. directory D:\log and session s becomes D:\log\s.xel.
-                string fullPath = string.Format("{0}\\{1}.xel", logFileName, sessionName);
-                return fullPath;
+                return string.Format("{0}\\{1}.xel", logDirectory, sessionName);
             }
         }
 
@@ -106,8 +104,7 @@ namespace XEventsProfiler
             {
                 command.Parameters.Add("@sessionName", SqlDbType.VarChar);
                 command.Parameters["@sessionName"].Value = sessionName;
-                string logFileName = (string)command.ExecuteScalar();
-                return logFileName;
+                return (string)command.ExecuteScalar();
             }
         }
 
@@ -143,8 +140,8 @@ namespace XEventsProfiler
             {
                 const string dropEventSessionSql =
                     @"IF EXISTS(SELECT * FROM sys.server_event_sessions WHERE name=@name) DROP EVENT SESSION [{0}] ON SERVER";
-                string stopCommand = string.Format(dropEventSessionSql, QuoteIdentifier(_si.Name));
-                using (SqlCommand command = new SqlCommand(stopCommand, _connection))
+                string dropCommand = string.Format(dropEventSessionSql, QuoteIdentifier(_si.Name));
+                using (SqlCommand command = new SqlCommand(dropCommand, _connection))
                 {
                     command.Parameters.Add("@name", SqlDbType.VarChar);
                     command.Parameters["@name"].Value = _si.Name;
@@ -389,7 +386,7 @@ namespace XEventsProfiler
         {
             // Sum of widths of shown columns only; hidden columns count as zero so the scaling
             // below spreads their space over the shown ones.
-            long totalWidth = _eventSession.grid.headerRow.Sum(column => (uint)(column.show?column.width:0));
+            long totalWidth = _eventSession.grid.headerRow.Sum(column => column.show?column.width:0);
             long visualTotalWidth = _eventSession.grid.headerRow.Sum(column => column.width);
             foreach (XML.melretro_gridcolumnsColumn xmlColumn in _eventSession.grid.headerRow)
             {
@@ -809,10 +806,10 @@ namespace XEventsProfiler
                         if (!IsSorted()
                             && AutoScroll)
                         {
-                            UltraGridRow testRow = _gridEvents.Rows[_gridEvents.Rows.Count - 1];
+                            UltraGridRow lastRow = _gridEvents.Rows[_gridEvents.Rows.Count - 1];
                             _gridEvents.Selected.Rows.Clear();
-                            _gridEvents.Selected.Rows.Add(testRow);
-                            testRow.Activate();
+                            _gridEvents.Selected.Rows.Add(lastRow);
+                            lastRow.Activate();
                         }
                     }
                 }

@@ -125,8 +125,8 @@ namespace XEventsProfiler
                 // Cutting to the column width before replacing line breaks keeps the replace work
                 // small, but each break becomes two spaces and can lengthen the text, so it is cut
                 // again below. The untouched text goes to TextData_full.
-                var text2 = textData.Substring(0, Math.Min(textData.Length, TEXTDATA_COLUMN_WIDTH)).Replace("\r", "  ").Replace("\n", "  ");
-                columnValue = text2.Substring(0, Math.Min(text2.Length, TEXTDATA_COLUMN_WIDTH));
+                var singleLineText = textData.Substring(0, Math.Min(textData.Length, TEXTDATA_COLUMN_WIDTH)).Replace("\r", "  ").Replace("\n", "  ");
+                columnValue = singleLineText.Substring(0, Math.Min(singleLineText.Length, TEXTDATA_COLUMN_WIDTH));
                 dr["TextData_full"] = textData;
             }
             else
