@@ -115,7 +115,7 @@ namespace XEventsProfiler
             bool newValue = e.Cell.Text.ToLower() == "true";
             // Grid row index is used directly as the event index. This holds only while grid rows
             // stay in the order PopulateEvents added them.
-            var evtRow = _eventSession.@event[e.Cell.Row.Index] as event_sessionsEvent_sessionEvent;
+            var evtRow = _eventSession.@event[e.Cell.Row.Index];
            
             var key = e.Cell.Column.Key;
 
@@ -131,7 +131,7 @@ namespace XEventsProfiler
                 {
                     if (col.Key != "Name")
                     {
-                        var colInfo = _eventSession.Columns[col.Key] as melretro_gridcolumnsColumn;
+                        var colInfo = _eventSession.Columns[col.Key];
                         var oldColInfo = colInfo.show;
                         var row = _dtEvents.Rows[e.Cell.Row.Index];
                         if (evtRow.IsColumnAvailable(col.Key))
@@ -165,7 +165,7 @@ namespace XEventsProfiler
             else
             {
                 
-                var colInfo = _eventSession.Columns[key] as melretro_gridcolumnsColumn;
+                var colInfo = _eventSession.Columns[key];
                 var oldColInfo = colInfo.show;
                 var oldRowInfo = evtRow.ShowCount >0;
                 evtRow.ShowCount += newValue ? 1 : -1;
@@ -281,7 +281,7 @@ namespace XEventsProfiler
             for (int rowIndex = 0; rowIndex < gridEventDefs.Rows.Count; rowIndex++)
             {
                 UltraGridRow gridUltraGridRow = gridEventDefs.Rows[rowIndex] ;
-                var evt = _eventSession.@event[rowIndex] as event_sessionsEvent_sessionEvent;
+                var evt = _eventSession.@event[rowIndex];
                 setRowBackGroundColor(gridUltraGridRow, evt.ShowCount > 0);
                 {
                     var ultraCheckBox = new Infragistics.Win.UltraWinEditors.UltraCheckEditor();
@@ -309,7 +309,7 @@ namespace XEventsProfiler
         {
             // Setting the index raises SelectedIndexChanged, which is what first loads a template
             // and builds the grid.
-            this.comboBoxTemplates.SelectedIndex = 0; ;
+            this.comboBoxTemplates.SelectedIndex = 0;
         }
 
         /// <summary>
@@ -321,42 +321,38 @@ namespace XEventsProfiler
         void PopulateEvents()
         {
             foreach (var col in _eventSession.grid.headerRow)
-                _dtEvents.Columns.Add((col as melretro_gridcolumnsColumn).name, typeof(bool));
+                _dtEvents.Columns.Add(col.name, typeof(bool));
             // The table must be in the dataset before InitializeGrid binds the dataset.
             _dsEvents.Tables.Add(_dtEvents);
-            foreach (var evt in _eventSession.@event)
+            foreach (var eventObject in _eventSession.@event)
             {
-                var eventObject = evt as event_sessionsEvent_sessionEvent;
                 var row = _dtEvents.NewRow();
                 row["Name"] = true;
                 foreach (var action in eventObject.action)
                 {
-                    var a = action as event_sessionsEvent_sessionEventAction;
-                    row[a.display] = a.show;
-                    if (a.show)
+                    row[action.display] = action.show;
+                    if (action.show)
                     {
                         eventObject.ShowCount += 1;
-                        _eventSession.Columns[a.display].ShowCount += 1;
+                        _eventSession.Columns[action.display].ShowCount += 1;
                     }
                 }
                 foreach (var fld in eventObject.field)
                 {
-                    var f = fld as event_sessionsEvent_sessionEventField;
-                    row[f.display] = f.show;
-                    if (f.show)
+                    row[fld.display] = fld.show;
+                    if (fld.show)
                     {
                         eventObject.ShowCount += 1;
-                        _eventSession.Columns[f.display].ShowCount += 1;
+                        _eventSession.Columns[fld.display].ShowCount += 1;
                     }
                 }
                 foreach (var inf in eventObject.infer)
                 {
-                    var i = inf as event_sessionsEvent_sessionEventInfer;
-                    row[i.display] = i.show;
-                    if (i.show)
+                    row[inf.display] = inf.show;
+                    if (inf.show)
                     {
                         eventObject.ShowCount += 1;
-                        _eventSession.Columns[i.display].ShowCount += 1;
+                        _eventSession.Columns[inf.display].ShowCount += 1;
                     }
                 }
 
