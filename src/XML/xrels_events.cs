@@ -120,8 +120,6 @@ namespace XEventsProfiler.XML {
         
         public override string ToString() {
 
-            string returnstr = "";
-
             #region parentheses
 
             string operationFormat = "(({0}) {1} ({2}))";
@@ -137,10 +135,10 @@ namespace XEventsProfiler.XML {
                 case ItemChoiceType.or:
                     boolean_expr be1 = this.Item as boolean_expr;
                     be1.parentOperation = this.ItemElementName == ItemChoiceType.and ? "and" : "or";
-                    leftStr = (this.Item as boolean_expr).ToString();
+                    leftStr = be1.ToString();
                     break;
                 case ItemChoiceType.not:
-                    leftStr = string.Format("(not {0})", (this.Item as unary_expr));
+                    leftStr = string.Format("(not {0})", this.Item);
                     break;
                 case ItemChoiceType.leaf:
                     leftStr = (this.Item as pred_leaf).ToString();
@@ -159,10 +157,10 @@ namespace XEventsProfiler.XML {
                 case Item1ChoiceType.or:
                     boolean_expr be1 = this.Item1 as boolean_expr;
                     be1.parentOperation = this.Item1ElementName == Item1ChoiceType.and ? "and" : "or";
-                    rightStr = (this.Item1 as boolean_expr).ToString();
+                    rightStr = be1.ToString();
                     break;
                 case Item1ChoiceType.not:
-                    rightStr = string.Format("(not {0})", (this.Item1 as unary_expr));
+                    rightStr = string.Format("(not {0})", this.Item1);
                     break;
                 case Item1ChoiceType.leaf:
                     rightStr = (this.Item1 as pred_leaf).ToString();
@@ -172,9 +170,7 @@ namespace XEventsProfiler.XML {
             }
             #endregion
 
-            returnstr = string.Format(operationFormat, leftStr, this.parentOperation, rightStr);
-
-            return returnstr;
+            return string.Format(operationFormat, leftStr, this.parentOperation, rightStr);
         }
 
         internal bool eval(System.DateTimeOffset val) {
@@ -184,7 +180,7 @@ namespace XEventsProfiler.XML {
                 case ItemChoiceType.or: {
                         boolean_expr be1 = this.Item as boolean_expr;
                         be1.parentOperation = this.ItemElementName == ItemChoiceType.and ? "and" : "or";
-                        leftBool = (this.Item as boolean_expr).eval(val);
+                        leftBool = be1.eval(val);
                         break;
                     }
                 case ItemChoiceType.not: {
@@ -210,7 +206,7 @@ namespace XEventsProfiler.XML {
                 case Item1ChoiceType.or: {
                         boolean_expr be1 = this.Item1 as boolean_expr;
                         be1.parentOperation = this.Item1ElementName == Item1ChoiceType.and ? "and" : "or";
-                        rightBool = (this.Item1 as boolean_expr).eval(val);
+                        rightBool = be1.eval(val);
                         break;
                     }
                 case Item1ChoiceType.not: {
@@ -288,7 +284,7 @@ namespace XEventsProfiler.XML {
                 case ItemChoiceType1.or:
                     boolean_expr be1 = this.Item as boolean_expr;
                     be1.parentOperation = this.ItemElementName == ItemChoiceType1.and ? "and" : "or";
-                    returnstr = (this.Item).ToString();
+                    returnstr = this.Item.ToString();
                     break;
                 case ItemChoiceType1.not: {
                         returnstr = string.Format("(not {0})", this.Item);
@@ -872,12 +868,12 @@ namespace XEventsProfiler.XML {
                         continue;
                     }
                     foreach (UIPredicate uipred in col.UIPredicates) {
-                        unary_expr nullPred = null;
+                        unary_expr notOperand = null;
                         pred_leaf leaf = createLeafFromUIPred(col, uipred);
 
                         // if operator "not like"
                         if (uipred.Operator == "not like") {
-                            nullPred = new unary_expr() { ItemElementName = ItemChoiceType1.leaf, Item = leaf };
+                            notOperand = new unary_expr() { ItemElementName = ItemChoiceType1.leaf, Item = leaf };
                         }
 
                         event_sessionsEvent_sessionEventAction act = this.action.Find((x => x.display == col.name)); // search for a global attribute
@@ -892,21 +888,20 @@ namespace XEventsProfiler.XML {
 
                         // The first filter of an event without a predicate becomes its whole predicate.
                         if (this.predicate == null) {
-                            this.predicate = nullPred != null ? new unary_expr() { ItemElementName = ItemChoiceType1.not, Item = nullPred } : new unary_expr() { ItemElementName = ItemChoiceType1.leaf, Item = leaf };
+                            this.predicate = notOperand != null ? new unary_expr() { ItemElementName = ItemChoiceType1.not, Item = notOperand } : new unary_expr() { ItemElementName = ItemChoiceType1.leaf, Item = leaf };
                             continue;
                         }
 
-                        unary_expr _nu = new unary_expr();
-                        _nu.ItemElementName = ItemChoiceType1.and;
+                        unary_expr andPredicate = new unary_expr();
+                        andPredicate.ItemElementName = ItemChoiceType1.and;
                         boolean_expr be = new boolean_expr();
-                        be.ItemElementName = (nullPred == null ? ItemChoiceType.leaf : ItemChoiceType.not); // for "not like" the leaf is negated
-                        be.Item = nullPred != null ? (object)nullPred : (object)leaf;
+                        be.ItemElementName = (notOperand == null ? ItemChoiceType.leaf : ItemChoiceType.not); // for "not like" the leaf is negated
+                        be.Item = notOperand != null ? (object)notOperand : (object)leaf;
                         be.Item1ElementName = event_sessionsEvent_sessionEvent.mapItemChoices(this.predicate);
                         be.Item1 = this.predicate.Item;
 
-                        _nu.Item = be;
-                        var temp = _nu;
-                        this.predicate = temp;
+                        andPredicate.Item = be;
+                        this.predicate = andPredicate;
                     }
                 }
             }
